@@ -203,7 +203,7 @@ namespace HeidenhainCommunicator
                 {
                     byte[] bytesFrom = new byte[65536];
                     NetworkStream stream = clientSocket.GetStream();
-                    int requestLen = stream.Read(bytesFrom, 0, clientSocket.ReceiveBufferSize);
+                    int requestLen = stream.Read(bytesFrom, 0, bytesFrom.Length);
                     s = System.Text.Encoding.UTF8.GetString(bytesFrom);
                     s = s.Substring(0, requestLen);
                     if (s.Equals("$$$"))
