@@ -26,9 +26,9 @@ namespace HeidenhainCommunicator.Tests
 
         private static string ask(string request)
         {
-            return HeidenhainCommunicator.manageClientRequest(request, machine.GetInterface(DNC_INTERFACE_JHAUTOMATIC), machine.GetInterface(DNC_INTERFACE_JHDATAACCESS),
-                machine.GetInterface(DNC_INTERFACE_JHCONFIGURATION), machine.GetInterface(DNC_INTERFACE_JHFILESYSTEM), machine.GetInterface(DNC_INTERFACE_JHPROCESSDATA),
-                machine.GetInterface(DNC_INTERFACE_JHERROR), machine.GetInterface(DNC_INTERFACE_JHVERSION));
+            Func<DNC_INTERFACE_OBJECT, dynamic> get = machine.GetInterface;
+            return HeidenhainCommunicator.manageClientRequest(request, get(DNC_INTERFACE_JHAUTOMATIC), get(DNC_INTERFACE_JHDATAACCESS), get(DNC_INTERFACE_JHCONFIGURATION),
+                get(DNC_INTERFACE_JHFILESYSTEM), get(DNC_INTERFACE_JHPROCESSDATA), get(DNC_INTERFACE_JHERROR), get(DNC_INTERFACE_JHVERSION));
         }
 
         private static string send(NetworkStream stream, string request)
@@ -48,7 +48,7 @@ namespace HeidenhainCommunicator.Tests
             free.Stop();
             Process server = Process.Start(new ProcessStartInfo("mono", "HeidenhainCommunicator.exe TCP TNC640 127.0.0.1 19000 10000 " + port)
             {
-                UseShellExecute = false, RedirectStandardOutput = true, WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory
+                UseShellExecute = false, RedirectStandardOutput = true
             });
             try
             {

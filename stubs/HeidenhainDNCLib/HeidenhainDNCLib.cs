@@ -1,5 +1,5 @@
 // Stand-in for the HEIDENHAIN DNC COM library and the CNC control behind it, simulated in this process
-// (state in SimulatedControl; drive TNC:\ is the folder $TNC_DRIVE, else ./TNC): only the members called.
+// (state in SimulatedControl; drive TNC:\ with TNC:\table is the folder $TNC_DRIVE, else ./TNC): only the members called.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -39,7 +39,7 @@ namespace HeidenhainDNCLib
         internal static string map(string controlPath)
         {
             string folder = Environment.GetEnvironmentVariable("TNC_DRIVE") ?? Path.GetFullPath("TNC");
-            Directory.CreateDirectory(folder);
+            Directory.CreateDirectory(Path.Combine(folder, "table"));
             string path = Regex.Replace(controlPath, @"^TNC:", "", RegexOptions.IgnoreCase).TrimStart('\\');
             return Path.Combine(folder, path.Replace('\\', Path.DirectorySeparatorChar));
         }
@@ -156,7 +156,7 @@ namespace HeidenhainDNCLib
     {
         public void GetMachineRunningTime(ref object hours, ref object minutes) { split(runningTime, ref hours, ref minutes); }
         public void GetMachineUpTime(ref object hours, ref object minutes) { split(DateTime.Now - started.Value, ref hours, ref minutes); }
-        public void GetNcUpTime(ref object hours, ref object minutes) { split(DateTime.Now - started.Value, ref hours, ref minutes); }
+        public void GetNcUpTime(ref object hours, ref object minutes) { GetMachineUpTime(ref hours, ref minutes); }
 
         public void GetSpindleRunningTime(int timerId, ref object hours, ref object minutes) { split(spindleRunningTime, ref hours, ref minutes); }
 
