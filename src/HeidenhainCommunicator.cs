@@ -60,8 +60,8 @@ namespace HeidenhainCommunicator
                     if(hadThreadErrors)
                     {
                         Thread t = new Thread(() => updateTables(connectionName, toolsDataUpdateDelayMillis));
-                        t.Start();
                         hadThreadErrors = false;
+                        t.Start();
                     }
                     clientSocket = serverSocket.AcceptTcpClient();
                     Console.WriteLine("Accetto client");
@@ -103,14 +103,18 @@ namespace HeidenhainCommunicator
                 int elemCount = iJHDataEntry2ListRootModule.Count;
                 for (int i = 0; i < elemCount; i++)
                 {
+                    HeidenhainFunctions.releaseObject(iJHDataEntry2ListRootModuleElem);
+                    HeidenhainFunctions.releaseObject(iJHDataEntry2RootMODULEelem);
                     iJHDataEntry2RootMODULEelem = iJHDataEntry2ListRootModule[i];
                     iJHDataEntry2ListRootModuleElem = iJHDataEntry2RootMODULEelem.childList2;
                     List<String> line = new List<String>();
                     int attrCount = iJHDataEntry2ListRootModuleElem.Count;
                     for (int k = 0; k < attrCount; k++)
                     {
+                        HeidenhainFunctions.releaseObject(attr);
                         attr = iJHDataEntry2ListRootModuleElem[k];
                         obj = attr[DNC_DATAENTRY_PROPKIND.DNC_DATAENTRY_PROPKIND_DATA];
+                        objData = null;
                         if (obj != null)
                         {
                             objData = obj.ToString();
@@ -206,7 +210,7 @@ namespace HeidenhainCommunicator
                     int requestLen = stream.Read(bytesFrom, 0, bytesFrom.Length);
                     s = System.Text.Encoding.UTF8.GetString(bytesFrom);
                     s = s.Substring(0, requestLen);
-                    if (s.Equals("$$$"))
+                    if (requestLen == 0 || s.Equals("$$$"))
                     {
                         clientSocket.GetStream().Close();
                         clientSocket.Close();
@@ -217,7 +221,7 @@ namespace HeidenhainCommunicator
                         s = s.Substring(0, s.IndexOf("$$$"));
                     }
                     stringToSend = manageClientRequest(s, machineAutomatic, machineDataAccess, machineConfiguration, machineFileSystem, machineProcessData, machineError, machineVersion);
-                    bytesToSend = System.Text.Encoding.ASCII.GetBytes(stringToSend + "$$$" + "\r\n");
+                    bytesToSend = System.Text.Encoding.UTF8.GetBytes(stringToSend + "$$$" + "\r\n");
                     stream.Write(bytesToSend, 0, bytesToSend.Length);
                     stream.Flush();
                 }

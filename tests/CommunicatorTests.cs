@@ -57,6 +57,9 @@ namespace HeidenhainCommunicator.Tests
                 Assert.Equal("100$$$\r\n", send(stream, "GET_SPEED_OVERRIDE"));
                 Assert.Equal("ERROR$$$\r\n", send(stream, "NO_SUCH_COMMAND$1"));
                 Assert.Equal("", send(stream, "$$$"));
+                Socket halfClosed = new TcpClient("127.0.0.1", port).Client;
+                halfClosed.Shutdown(SocketShutdown.Send);
+                Assert.Equal(0, halfClosed.Receive(new byte[1]));
             }
             finally
             {
@@ -134,7 +137,7 @@ namespace HeidenhainCommunicator.Tests
             File.WriteAllText(tools + "_p.tch", "BEGIN TOOL_P.TCH\nP    T  TNAME\n1.1  1  MILL\n[END]\n");
             Assert.Equal("True", ask("WRITE_CATALOGUE_DATA$1$2$60.25"));
             Assert.Contains("\n1  MILL    60.25 rough\n", File.ReadAllText(tools + ".t"));
-            Assert.Equal("60.25 rough MILL", ask("READ_CATALOGUE_DATA$1$2") + " " + ask("READ_CATALOGUE_DATA$1$3") + " " + ask("READ_MAGAZINE_DATA$1.1$2"));
+            Assert.Equal("60.25 rough MILL ", ask("READ_CATALOGUE_DATA$1$2") + " " + ask("READ_CATALOGUE_DATA$1$3") + " " + ask("READ_MAGAZINE_DATA$1.1$2") + " " + ask("READ_CATALOGUE_DATA$0$3"));
             Assert.Equal("ERROR ERROR False", ask("READ_CATALOGUE_DATA$9$2") + " " + ask("READ_CATALOGUE_DATA$1$4") + " " + ask("WRITE_CATALOGUE_DATA$9$2$1"));
         }
     }

@@ -234,7 +234,7 @@ namespace HeidenhainDNCLib
                 throw new COMException("No data entry " + path);
             }
             string file = map(table.Groups[2].Success ? "table\\tool_p.tch" : "table\\tool.t");
-            string[] lines = IJHDataEntry2.readLines(file);
+            string[] lines = File.ReadAllLines(file);
             MatchCollection columns = Regex.Matches(lines[1], @"\S+");
             IJHDataEntry2 entry = new IJHDataEntry2 { name = table.Groups[1].Value, file = file, children = { new IJHDataEntry2 { name = columns[0].Value, file = file } } };
             for (int line = 2; line < lines.Length && !lines[line].StartsWith("[END]"); line++)
@@ -276,17 +276,9 @@ namespace HeidenhainDNCLib
         public void ReadTreeValues(DNC_DATAENTRY_PROPKIND kind) { transfer(false); }
         public void WriteTreeValues(bool all) { transfer(true); }
 
-        internal static string[] readLines(string file)
-        {
-            lock (plcMemory)
-            {
-                return File.ReadAllLines(file);
-            }
-        }
-
         internal static string cell(string line, IJHDataEntry2 entry)
         {
-            return line.Length <= entry.start ? "" : line.Substring(entry.start, Math.Min(entry.end, line.Length) - entry.start).Trim();
+            return line.Length <= entry.start ? null : line.Substring(entry.start, Math.Min(entry.end, line.Length) - entry.start).Trim();
         }
 
         private IEnumerable<IJHDataEntry2> leaves()
