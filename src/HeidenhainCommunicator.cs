@@ -338,7 +338,7 @@ namespace HeidenhainCommunicator
                 case ("READ_CATALOGUE_DATA"):
                     lock (thislock)
                     {
-                        resp = HeidenhainFunctions.readCataloqueData(catalogueToolTable, Int32.Parse(p1), Int32.Parse(p2));
+                        resp = HeidenhainFunctions.readCatalogueData(catalogueToolTable, Int32.Parse(p1), Int32.Parse(p2));
                     }break;
                 case ("READ_MAGAZINE_DATA"):
                     lock (thislock)
@@ -348,7 +348,7 @@ namespace HeidenhainCommunicator
                 case ("WRITE_CATALOGUE_DATA"):
                     lock (thislock)
                     {
-                        resBool = HeidenhainFunctions.writeCataloqueData(access, Int32.Parse(p1), Int32.Parse(p2), p3);
+                        resBool = HeidenhainFunctions.writeCatalogueData(access, Int32.Parse(p1), Int32.Parse(p2), p3);
                         resp = resBool + "";
                         catalogueToolTable = ReadToolTable(access, "\\TABLE\\TOOL");
                         magazineToolTable = ReadToolTable(access, "\\TABLE\\TOOL_P");

@@ -307,7 +307,7 @@ namespace Heidenhain
             });
         }
 
-        public static string readCataloqueData(Dictionary<string, List<string>> table, int toolNumber, int column)
+        public static string readCatalogueData(Dictionary<string, List<string>> table, int toolNumber, int column)
         {
             return readMagazineData(table, toolNumber + "", column);
         }
@@ -322,7 +322,7 @@ namespace Heidenhain
             return row[column];
         }
 
-        public static bool writeCataloqueData(JHDataAccess access, int toolNumber, int column, string value)
+        public static bool writeCatalogueData(JHDataAccess access, int toolNumber, int column, string value)
         {
             return call(false, obtained =>
             {
