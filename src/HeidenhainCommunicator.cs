@@ -302,8 +302,7 @@ namespace HeidenhainCommunicator
                     resp = HeidenhainFunctions.getAxisPosition(automatic, Int32.Parse(p1), Int32.Parse(p2)) + "";
                     break;
                 case ("GET_CHANNELS_NUM"):
-                    int num = HeidenhainFunctions.getChannelsNum(configuration);
-                    resp = (num) + "";
+                    resp = HeidenhainFunctions.getChannelsNum(configuration) + "";
                     break;
                 case ("GET_AXIS_TYPE"):
                     resp = HeidenhainFunctions.getAxisType(configuration, Int32.Parse(p1), Int32.Parse(p2)); break;
